@@ -1,0 +1,12 @@
+namespace calderex
+{
+    /// <summary>
+    /// Holds no state; its constructor does nothing.
+    /// </summary>
+    internal class ADPlayer
+    {
+        public ADPlayer()
+        {
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+
+namespace calderex
+{
+    /************
+     * BASE ABSTRACT CLASS
+     * THAT DEFINES THE BEHAVIOR OF ASSIGNED STRATEGIES
+     * *********/
+
+
+    /// <summary>
+    /// Base class that defines the functioning of managed screens
+    /// </summary>
+    public abstract class screenManagementStragey{
+        public abstract string PON();
+        public abstract string POF();
+        public abstract string reboot();
+    }
+
+    /// <summary>
+    /// Class that defines behavior of Strategy LG to manage screens. 
+    /// Extends screenManagemntStrategy
+    /// </summary>
+    public class LGManagementStrategy : screenManagementStragey
+    {
+        public override string PON()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override string POF()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override string reboot() {
+            throw new NotSupportedException();
+        }
+    }
+}
