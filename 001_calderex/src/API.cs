@@ -40,7 +40,7 @@ namespace calderex
 
 		public static int quiet = 0;
 
-		public static string _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf("\\")) + "\\";
+		public static string _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + "\\";
 		public static string _DATOS_FOLDER = _FOLDER + "xmls\\";
 
 		// info para identificarse con el backend
@@ -490,7 +490,7 @@ namespace calderex
 			}
 		}
 
-		private int ValorAleatorio()
+		internal static int ValorAleatorio()
 		{
 			int semilla = System.DateTime.Now.Millisecond;
 			Random n = new Random(semilla);

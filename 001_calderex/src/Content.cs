@@ -7,7 +7,7 @@ namespace calderex
 	public abstract class Content:IComparable
 	{
 		public static string _FOLDER=Assembly.GetExecutingAssembly().Location.Substring(0,Assembly.GetExecutingAssembly ().
-			Location.LastIndexOf("\\"))+"\\";
+			Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar))+"\\";
 		protected int outOfDate;
 		protected int auto;
 		protected int id_video;

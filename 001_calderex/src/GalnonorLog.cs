@@ -11,7 +11,7 @@ namespace calderex
 		/// Folder of the running assembly, with a trailing backslash, is the base for all log
 		/// files.
 		/// </summary>
-		static string _FOLDER = Assembly.GetExecutingAssembly().Location.Substring(0,Assembly.GetExecutingAssembly().Location.LastIndexOf("\\"))+"\\";
+		static string _FOLDER = Assembly.GetExecutingAssembly().Location.Substring(0,Assembly.GetExecutingAssembly().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar))+"\\";
 		
 		/** LOGS
 		 * 0 - CONSOLE ONLY
@@ -60,7 +60,7 @@ namespace calderex
 				switch (format)
 				{
 					case 0:
-						System.Console.Write(System.DateTime.Now + " - " + part + " : " + message);
+						System.Console.WriteLine(System.DateTime.Now + " - " + part + " : " + message);
 						break;
 					case 1:
 						// File name carries only the month number, so the same month in another
@@ -85,7 +85,7 @@ namespace calderex
 						fs.Dispose();
 						break;
 					default:
-						System.Console.Write(System.DateTime.Now + " - " + part + " : " + message);
+						System.Console.WriteLine(System.DateTime.Now + " - " + part + " : " + message);
 						break;
 				}	
 				// Only reached when no write threw; otherwise the catch releases the mutex.

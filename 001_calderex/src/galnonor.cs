@@ -23,7 +23,7 @@ namespace calderex
         public static DateTime time_disconnected = DateTime.UtcNow;
         public static DateTime time_disconnected_old = DateTime.UtcNow;
 
-        public static string _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf("\\")) + "\\";
+        public static string _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + "\\";
 
         public static string vactual = "0";
         public static int pactual = -1;

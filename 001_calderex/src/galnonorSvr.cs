@@ -14,7 +14,7 @@ namespace calderex
 		protected SortedList<int, Plantilla> plantillas=new SortedList<int, Plantilla>();
 		public static string _FOLDER=Assembly.GetExecutingAssembly ().Location.Substring (
 			0,
-			Assembly.GetExecutingAssembly ().Location.LastIndexOf ("\\")
+			Assembly.GetExecutingAssembly ().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar)
 			) + "\\";
 		public string vactual;
 		public int pactual;

@@ -9,7 +9,7 @@ namespace upd
 {
     class Program
     {
-        public static string _FOLDER = Assembly.GetExecutingAssembly().Location.Substring(0, Assembly.GetExecutingAssembly().Location.LastIndexOf("\\")) + "\\";    
+        public static string _FOLDER = Assembly.GetExecutingAssembly().Location.Substring(0, Assembly.GetExecutingAssembly().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + "\\";    
 
         static void Main(string[] args)
         {
@@ -130,19 +130,19 @@ namespace upd
             {
                 // ProcessName comes back without the ".exe" suffix, so the bare-name comparison is
                 // the one that matches; the ".exe" form is kept alongside it.
-                if (proccess[p].ProcessName.ToLower() == "transfer.exe" || proccess[p].ProcessName.ToLower() == "transfer")
+                try
                 {
-                    try
+                    if (proccess[p].ProcessName.ToLower() == "transfer.exe" || proccess[p].ProcessName.ToLower() == "transfer")
                     {
                         Console.WriteLine(proccess[p].ProcessName.ToLower());
                         // Kill does not wait for the process to exit, so its files may still be
                         // locked for a moment afterwards.
                         proccess[p].Kill();
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine("errpor al matar proceso:" + e.Message);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("errpor al matar proceso:" + e.Message);
                 }
             }
         }
@@ -153,18 +153,18 @@ namespace upd
             Process[] proccess = Process.GetProcesses();
             for (int p = 0; p < proccess.Length; p++)
             {
-                if (proccess[p].ProcessName.ToLower() == "manager.exe" || proccess[p].ProcessName.ToLower() == "manager")
+                try
                 {
-                    try
+                    if (proccess[p].ProcessName.ToLower() == "manager.exe" || proccess[p].ProcessName.ToLower() == "manager")
                     {
                         Console.WriteLine(proccess[p].ProcessName.ToLower());
                         proccess[p].Kill();
 
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine("errpor al matar proceso:" + e.Message);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("errpor al matar proceso:" + e.Message);
                 }
             }
         }
@@ -175,18 +175,18 @@ namespace upd
             Process[] proccess = Process.GetProcesses();
             for (int p = 0; p < proccess.Length; p++)
             {
-                if (proccess[p].ProcessName.ToLower() == "galnonor.exe" || proccess[p].ProcessName.ToLower() == "galnonor")
+                try
                 {
-                    try
+                    if (proccess[p].ProcessName.ToLower() == "galnonor.exe" || proccess[p].ProcessName.ToLower() == "galnonor")
                     {
                         Console.WriteLine(proccess[p].ProcessName.ToLower());
                         proccess[p].Kill();
 
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine("errpor al matar proceso:" + e.Message);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("errpor al matar proceso:" + e.Message);
                 }
             }
         }
@@ -195,18 +195,18 @@ namespace upd
             Process[] proccess = Process.GetProcesses();
             for (int p = 0; p < proccess.Length; p++)
             {
-                if (proccess[p].ProcessName.ToLower() == "stopadmira.exe" || proccess[p].ProcessName.ToLower() == "stopadmira")
+                try
                 {
-                    try
+                    if (proccess[p].ProcessName.ToLower() == "stopadmira.exe" || proccess[p].ProcessName.ToLower() == "stopadmira")
                     {
                         Console.WriteLine(proccess[p].ProcessName.ToLower());
                         proccess[p].Kill();
 
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine("errpor al matar proceso:" + e.Message);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("errpor al matar proceso:" + e.Message);
                 }
             }
         }
@@ -218,21 +218,21 @@ namespace upd
             {
                 // These names cover the Windows error-reporting and Dr. Watson crash dialogs,
                 // which can keep a crashed player alive or hold its files open.
-                if (proccess[p].ProcessName.ToLower() == "dwwin.exe" || proccess[p].ProcessName.ToLower() == "dwwin"
+                try
+                {
+                    if (proccess[p].ProcessName.ToLower() == "dwwin.exe" || proccess[p].ProcessName.ToLower() == "dwwin"
                     || proccess[p].ProcessName.ToLower() == "drwatson.exe" || proccess[p].ProcessName.ToLower() == "drwatson"
                     || proccess[p].ProcessName.ToLower() == "drwtsn32.exe" || proccess[p].ProcessName.ToLower() == "drwtsn32"
                     || proccess[p].ProcessName.ToLower() == "drwtsn64.exe" || proccess[p].ProcessName.ToLower() == "drwtsn64")
-                {
-                    try
                     {
                         Console.WriteLine(proccess[p].ProcessName.ToLower());
                         proccess[p].Kill();
 
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine("errpor al matar proceso:" + e.Message);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("errpor al matar proceso:" + e.Message);
                 }
             }
         }
@@ -241,18 +241,18 @@ namespace upd
             Process[] proccess = Process.GetProcesses();
             for (int p = 0; p < proccess.Length; p++)
             {
-                if (proccess[p].ProcessName.ToLower() == "admiraphotodevice.exe" || proccess[p].ProcessName.ToLower() == "admiraphotodevice")
+                try
                 {
-                    try
+                    if (proccess[p].ProcessName.ToLower() == "admiraphotodevice.exe" || proccess[p].ProcessName.ToLower() == "admiraphotodevice")
                     {
                         Console.WriteLine(proccess[p].ProcessName.ToLower());
                         proccess[p].Kill();
 
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine("errpor al matar proceso:" + e.Message);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("errpor al matar proceso:" + e.Message);
                 }
             }
         }
@@ -274,18 +274,18 @@ namespace upd
             {
                 // Substring match rather than equality, so any process whose lowercased name
                 // contains "admiracam" is killed.
-                if (proccess[p].ProcessName.ToLower().Contains("admiracam"))
+                try
                 {
-                    try
+                    if (proccess[p].ProcessName.ToLower().Contains("admiracam"))
                     {
                         Console.WriteLine(proccess[p].ProcessName.ToLower());
                         proccess[p].Kill();
 
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine("errpor al matar proceso:" + e.Message);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("errpor al matar proceso:" + e.Message);
                 }
             }
         }

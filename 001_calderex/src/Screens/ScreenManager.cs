@@ -1,6 +1,4 @@
-using galnonorSystem;
 using calderex;
-using calderex.Extra;
 using calderex.Utils;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
@@ -24,7 +22,7 @@ namespace calderex.Screens
         /// Directory of the running assembly with a trailing backslash. Every log file, the module
         /// folders and the log subfolder are resolved against it.
         /// </summary>
-        public static String _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf("\\")) + "\\";
+        public static String _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + "\\";
         private Thread SMThread;
         private bool running;
         private int update_interval = 20;

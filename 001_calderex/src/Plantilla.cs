@@ -1,0 +1,6 @@
+namespace calderex
+{
+	public class Plantilla
+	{
+	}
+}

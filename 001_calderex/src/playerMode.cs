@@ -1,0 +1,6 @@
+namespace calderex
+{
+	public enum source { file }
+
+	public enum playerMode { Normal, Screensaver }
+}
