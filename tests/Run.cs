@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Starts the built programs and the stand-ins in stubs/ as the README does.
 /// </summary>
@@ -15,6 +17,17 @@ static class Run
     {
         while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
         return dir;
+    }
+
+    /// <summary>The folders that transfer's Main creates, emptied.</summary>
+    public static void Folders()
+    {
+        foreach (string folder in new[] { "xmls", "temp", "content", "log", "stats" })
+        {
+            if (Directory.Exists(calderex.API._FOLDER + folder)) Directory.Delete(calderex.API._FOLDER + folder, true);
+            Directory.CreateDirectory(calderex.API._FOLDER + folder);
+        }
+        Directory.CreateDirectory(calderex.API._FOLDER + "content/log");
     }
 
     public static string TempFolder()
@@ -59,5 +72,45 @@ static class Run
             Thread.Sleep(100);
         }
         return done();
+    }
+}
+
+/// <summary>
+/// The stand-in backend (stubs/backend.py) on a free loopback port, serving a copy of its data folder.
+/// </summary>
+sealed class Backend : IDisposable
+{
+    public readonly string Data = Run.TempFolder();
+    public readonly string Host;
+    readonly Process process;
+    readonly StringWriter output = new StringWriter();
+
+    public Backend()
+    {
+        Process.Start("cp", "-r " + Path.Combine(Run.Root, "stubs", "backend") + "/. " + Data).WaitForExit();
+        System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Host = "127.0.0.1:" + port;
+        process = Run.Start("python3", Path.Combine(Run.Root, "stubs", "backend.py") + " --port " + port + " --data " + Data
+            + " --upgrade " + Path.Combine(Run.Bin, "upd.exe"), Data, output);
+        Run.Until(() =>
+        {
+            try { new System.Net.Sockets.TcpClient("127.0.0.1", port).Close(); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }, 10);
+    }
+
+    /// <summary>What the backend kept of one call.</summary>
+    public string Kept(string call)
+    {
+        string file = Path.Combine(Data, "kept", call + ".log");
+        return File.Exists(file) ? File.ReadAllText(file) : "";
+    }
+
+    public void Dispose()
+    {
+        Run.Stop(process);
     }
 }

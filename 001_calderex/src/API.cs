@@ -40,7 +40,7 @@ namespace calderex
 
 		public static int quiet = 0;
 
-		public static string _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + "\\";
+		public static string _FOLDER = System.Reflection.Assembly.GetExecutingAssembly().Location.Substring(0, System.Reflection.Assembly.GetExecutingAssembly().Location.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + System.IO.Path.DirectorySeparatorChar;
 		public static string _DATOS_FOLDER = _FOLDER + "xmls\\";
 
 		// info para identificarse con el backend

@@ -78,6 +78,7 @@ namespace calderex
                     {
                         api.download_playlist_week();
                     }
+                    galnonor.pactual = (int)player.getPlaylist();
                     api.set_status(galnonor.horario.getstatus(), int.Parse(galnonor.vactual));
 
                     string command = api.get_serial_command();

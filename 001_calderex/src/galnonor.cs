@@ -39,7 +39,7 @@ namespace calderex
         public SortedList<int, Plantilla> plantillas = new SortedList<int, Plantilla>();
 
          public SortedList<Video, string> videosSorted = new SortedList<Video, String>();
-        protected playlist[] playlists;
+        protected playlist[] playlists = new playlist[0];
 
         protected static int maxDuration = 30;
 
@@ -543,6 +543,19 @@ namespace calderex
                         save_error(6, 1, "{ \"message\": \"Loading XML Archive error : " + mess + " \"}");
                         GalnonorLog.write("Loading XML Archive error: " + e.Message, "api");
                     }
+                }
+
+                XmlNodeList nodes = doc.SelectNodes("//playlist");
+                playlists = new playlist[nodes.Count];
+                for (int i = 0; i < nodes.Count; i++)
+                {
+                    XmlAttributeCollection p = nodes[i].Attributes;
+                    playlists[i] = new playlist(p["id"].Value, int.Parse(p["total"].Value),
+                        p["l"].Value == "1", p["m"].Value == "1", p["x"].Value == "1", p["j"].Value == "1",
+                        p["v"].Value == "1", p["s"].Value == "1", p["d"].Value == "1",
+                        DateTime.Parse(p["dini"].Value, System.Globalization.CultureInfo.InvariantCulture),
+                        DateTime.Parse(p["dfin"].Value, System.Globalization.CultureInfo.InvariantCulture),
+                        int.Parse(p["hini"].Value), int.Parse(p["hfin"].Value), int.Parse(p["maxduracion"].Value));
                 }
 
                 //orden videos
