@@ -24,7 +24,7 @@ public class RulesTests
     static int Today { get { return Schedule.getDay(); } }
 
     /// <summary>The week as Schedule reads it, from the hours that are on.</summary>
-    static string Week(Func<int, bool> on)
+    internal static string Week(Func<int, bool> on)
     {
         string hex = "";
         for (int i = 0; i < 168; i += 4)
@@ -36,7 +36,7 @@ public class RulesTests
         return hex;
     }
 
-    static double Midnight(int days)
+    internal static double Midnight(int days)
     {
         return galnonorSystem.Utils.ConvertToUnixTimestamp(DateTime.UtcNow.Date.AddDays(days));
     }

@@ -114,3 +114,41 @@ sealed class Backend : IDisposable
         Run.Stop(process);
     }
 }
+
+/// <summary>
+/// The stand-in display (stubs/display.py): on a pty linked at the given path, or on TCP for brand 40.
+/// </summary>
+sealed class Display : IDisposable
+{
+    readonly Process process;
+    readonly string keep = Path.Combine(Run.TempFolder(), "received.log");
+
+    public Display(int brand, int id, string link, string power, string input)
+    {
+        process = Run.Start("python3", Path.Combine(Run.Root, "stubs", "display.py") + " " + brand + " " + id + " "
+            + (link ?? "--tcp") + " --power " + power + " --input " + input + " --keep " + keep, Run.Bin, new StringWriter());
+        if (link != null)
+        {
+            Run.Until(() => File.Exists(link), 10);
+        }
+        else
+        {
+            Run.Until(() =>
+            {
+                try { new System.Net.Sockets.TcpClient("127.0.0.1", 9761).Close(); return true; }
+                catch (System.Net.Sockets.SocketException) { return false; }
+            }, 10);
+        }
+    }
+
+    /// <summary>The commands the display received, one a line.</summary>
+    public string Received
+    {
+        get { return File.Exists(keep) ? File.ReadAllText(keep) : ""; }
+    }
+
+    public void Dispose()
+    {
+        Run.Stop(process);
+    }
+}

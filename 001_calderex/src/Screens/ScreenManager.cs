@@ -41,11 +41,17 @@ namespace calderex.Screens
         public void start_manager()
         {
             running = true;
+            SMThread = new Thread(screen_manager_thread);
+            SMThread.IsBackground = true;
+            SMThread.Start();
         }
         private void screen_manager_thread()
         {
-            
-
+            while (running)
+            {
+                checkScreens();
+                Thread.Sleep(API.rs232_interval);
+            }
         }
         /// <summary>
         /// The (byte) cast keeps only the low 8 bits of each char. A char whose low byte falls in
@@ -732,11 +738,10 @@ namespace calderex.Screens
                             String[] temp = cmd.input.Split(' ');
                             tv.remoteID = int.Parse(temp[1]);
 
-                            // The order here is on, then off. This is the opposite of the LG and
-                            // Sharp reboot.
-                            cmd.output = sendPanasonic("PON", tv);
+                            // Off, then on, like the LG and Sharp reboot.
+                            cmd.output = sendPanasonic("POF", tv);
                                 System.Threading.Thread.Sleep(2000);
-                                cmd.output = sendPanasonic("POF", tv);
+                                cmd.output = sendPanasonic("PON", tv);
                             }
                             else
                             {
