@@ -63,6 +63,16 @@ static class Run
         try { if (!p.HasExited) p.Kill(); p.WaitForExit(5000); } catch (InvalidOperationException) { }
     }
 
+    /// <summary>Waits up to ten seconds for something to listen on the loopback port.</summary>
+    public static bool Listening(int port)
+    {
+        return Until(() =>
+        {
+            try { new System.Net.Sockets.TcpClient("127.0.0.1", port).Close(); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }, 10);
+    }
+
     /// <summary>Waits up to the given seconds for the condition.</summary>
     public static bool Until(Func<bool> done, int seconds)
     {
@@ -95,11 +105,7 @@ sealed class Backend : IDisposable
         Host = "127.0.0.1:" + port;
         process = Run.Start("python3", Path.Combine(Run.Root, "stubs", "backend.py") + " --port " + port + " --data " + Data
             + " --upgrade " + Path.Combine(Run.Bin, "upd.exe"), Data, output);
-        Run.Until(() =>
-        {
-            try { new System.Net.Sockets.TcpClient("127.0.0.1", port).Close(); return true; }
-            catch (System.Net.Sockets.SocketException) { return false; }
-        }, 10);
+        Run.Listening(port);
     }
 
     /// <summary>What the backend kept of one call.</summary>
@@ -133,11 +139,7 @@ sealed class Display : IDisposable
         }
         else
         {
-            Run.Until(() =>
-            {
-                try { new System.Net.Sockets.TcpClient("127.0.0.1", 9761).Close(); return true; }
-                catch (System.Net.Sockets.SocketException) { return false; }
-            }, 10);
+            Run.Listening(9761);
         }
     }
 
