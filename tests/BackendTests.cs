@@ -140,10 +140,7 @@ public class BackendTests
     {
         using (Backend backend = new Backend())
         {
-            string dir = Run.TempFolder();
-            foreach (string file in new[] { "transfer.exe", "transfer.exe.config", "Newtonsoft.Json.dll", "ICSharpCode.SharpZipLib.dll" })
-                File.Copy(Path.Combine(Run.Bin, file), Path.Combine(dir, file));
-            File.WriteAllText(Path.Combine(dir, "core.xml"), File.ReadAllText(Path.Combine(Run.Root, "001_calderex", "core.xml")).Replace("127.0.0.1:18080", backend.Host));
+            string dir = Run.TransferFolder(backend);
             StringWriter output = new StringWriter();
             Process transfer = Run.Start("mono", "transfer.exe", dir, output);
             bool done = Run.Until(() => File.Exists(Path.Combine(dir, "content", "promo spot.mp4")), 90);
@@ -152,6 +149,50 @@ public class BackendTests
             Assert.Contains("<id>1</id>", File.ReadAllText(Path.Combine(dir, "core.xml")));
             Assert.Contains("\"content\": \"intro.mp4\"", backend.Kept("downloaded"));
             Assert.Contains("\"pase\"", backend.Kept("status"));
+        }
+    }
+
+    [Fact]
+    public void OnActionOneTransferStartsTheDownloadedUpdater()
+    {
+        using (Backend backend = new Backend())
+        {
+            string dir = Run.TransferFolder(backend);
+            File.WriteAllText(Path.Combine(backend.Data, "action"), "1");
+            File.Copy("/usr/bin/mono-sgen", Path.Combine(dir, "transfer"));
+            File.Copy(Path.Combine(Run.Root, "stubs", "manager.sh"), Path.Combine(dir, "manager.exe"));
+            Process.Start("chmod", "+x " + dir + "/transfer " + dir + "/manager.exe").WaitForExit();
+            StringWriter output = new StringWriter();
+            Process run = Run.Start("unshare", "-fp --kill-child --mount-proc sh -c \"./transfer transfer.exe; sleep 5\"", dir, output);
+            bool done = Run.Until(() => File.Exists(Path.Combine(dir, "manager.started")), 90);
+            Run.Stop(run);
+            Assert.True(done, output.ToString());
+            Assert.Single(Directory.GetFiles(dir, "u_*.exe"));
+            Assert.False(File.Exists(Path.Combine(dir, "transfer.exe")));
+        }
+    }
+
+    [Fact]
+    public void AScreenshotIsUploaded()
+    {
+        Run.Folders();
+        using (Backend backend = new Backend())
+        {
+            File.Delete("screenshot.jpg");
+            new API(1, backend.Host, "v1", backend.Host).upload_screen();
+            string[] shots = Directory.GetFiles(Path.Combine(backend.Data, "kept"), "screenshot_id_1_*");
+            Assert.Single(shots);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(shots[0]).Take(2));
+        }
+    }
+
+    [Fact]
+    public void DownloadProgressIsReported()
+    {
+        using (Backend backend = new Backend())
+        {
+            new API(1, backend.Host, "v1", backend.Host).download_progress(2, 100, 40);
+            Assert.Contains("{\"video_id\": \"2\", \"total\": \"100\", \"downloaded\": \"40\", \"id\": \"1\"}", backend.Kept("downloading"));
         }
     }
 }

@@ -37,6 +37,16 @@ static class Run
         return dir;
     }
 
+    /// <summary>A new folder with transfer.exe and its libraries, its core.xml pointed at the backend.</summary>
+    public static string TransferFolder(Backend backend)
+    {
+        string dir = TempFolder();
+        foreach (string file in new[] { "transfer.exe", "transfer.exe.config", "Newtonsoft.Json.dll", "ICSharpCode.SharpZipLib.dll" })
+            File.Copy(Path.Combine(Bin, file), Path.Combine(dir, file));
+        File.WriteAllText(Path.Combine(dir, "core.xml"), File.ReadAllText(Path.Combine(Root, "001_calderex", "core.xml")).Replace("127.0.0.1:18080", backend.Host));
+        return dir;
+    }
+
     /// <summary>Starts a process whose output is gathered into the returned writer.</summary>
     public static Process Start(string file, string args, string workdir, StringWriter output)
     {
