@@ -13,7 +13,7 @@ public class VelvalorTests
         Directory.CreateDirectory(conditions);
         Directory.CreateDirectory(content);
         StringWriter sensorOut = new StringWriter(), output = new StringWriter();
-        Process sensor = Run.Start("python3", Path.Combine(Run.Root, "stubs", "sensor.py") + " COM5 --delay 2 bad:80:7 80:23 81:hola", dir, sensorOut);
+        Process sensor = Run.Start("python3", Path.Combine(Run.Root, "stubs", "sensor.py") + " COM5 --delay 2 80:23 bad:80:7 '81:hola \"a\\b\"'", dir, sensorOut);
         Assert.True(Run.Until(() => File.Exists(Path.Combine(dir, "COM5")), 10));
         Process velvalor = Run.Start("mono", Path.Combine(Run.Bin, "Velvalor.exe"), dir, output);
         string xml = Path.Combine(conditions, "velvalor.xml"), json = Path.Combine(content, "galridex.json");
@@ -22,7 +22,7 @@ public class VelvalorTests
         Run.Stop(sensor);
         Assert.True(done, output.ToString() + sensorOut);
         Assert.Contains("<condition id=\"24\"", File.ReadAllText(xml));
-        Assert.Contains("\"message\" : \" hola  \"", File.ReadAllText(json));
+        Assert.Contains("\"message\" : \" hola \\\"a\\\\b\\\"  \"", File.ReadAllText(json));
         Assert.Contains("checksum Error", output.ToString());
     }
 }

@@ -79,7 +79,9 @@ namespace Velvalor
             try
             {
                 string json;
-                // Values are inserted as given, wrapped in the spaces written into the literal.
+                // Backslashes are escaped before quotes, so the message stays one JSON string;
+                // values are wrapped in the spaces written into the literal.
+                message = message.Replace("\\", "\\\\").Replace("\"", "\\\"");
                 json = "{ \"name\" : \"galridex\", \"code\" :  \" " + code + "  \" , \"message\" : \" " + message + "  \" }";
 
                 // append is false, so every message replaces the previous file contents.
@@ -125,8 +127,8 @@ namespace Velvalor
 
             byte start = 0;
             // With ReadTimeout set to 1000, ReadByte throws after one second of silence. That and
-            // every other failure is caught below, so the caller can get back a partly filled
-            // message.
+            // every other failure is caught below, and the caller gets back an empty message
+            // (type 0, printed as "-"), which it writes nowhere.
             try
             {
                 // Bytes before STX (0x02) are discarded, with one '*' echoed for each, so reading
@@ -215,6 +217,7 @@ namespace Velvalor
             }
             catch (Exception e) {
                 Console.WriteLine("Ex en la lectura : {0}", e.Message);
+                msg = new VelvalorMessage();
             }
 			return msg;
 		}
