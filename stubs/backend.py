@@ -120,7 +120,7 @@ class Backend(BaseHTTPRequestHandler):
         fields = {}
         for pair in raw.split("&"):
             key, _, value = pair.partition("=")
-            fields.setdefault(key, []).append(value)
+            fields.setdefault(urllib.parse.unquote_plus(key), []).append(urllib.parse.unquote_plus(value))
         fields = {k: v[0] if len(v) == 1 else v for k, v in fields.items()}
         self.keep(call, fields)
         if call == "register":

@@ -83,7 +83,9 @@ public class BackendTests
         using (Backend backend = new Backend())
         {
             API api = new API(1, backend.Host, "v1", backend.Host);
+            File.WriteAllText(API._FOLDER + "content/log/1.update", "1797000000");
             galnonor player = LoadPlaylist(api);
+            Assert.True(player.videos[1].cleanOutOfDate());
             File.WriteAllText(API._FOLDER + "content/old.mp4", "not in the playlist");
             player.limpiaVideos();
             Assert.False(File.Exists(API._FOLDER + "content/old.mp4"));
@@ -98,6 +100,7 @@ public class BackendTests
             Assert.Equal("Adjunto", first["type"]);
             Assert.Equal("intro.mp4", player.descarga(backend.Host)["content"]);
             Assert.Equal(intro, File.ReadAllBytes(API._FOLDER + "content/intro.mp4"));
+            Assert.Equal("1797000000", File.ReadAllText(API._FOLDER + "content/log/1.update"));
             Assert.Empty(player.descarga(backend.Host));
             Assert.False(File.Exists(API._FOLDER + "content/promo spot.mp4"));
             Assert.False(File.Exists(API._FOLDER + "temp/promo spot.mp4"));

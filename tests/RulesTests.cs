@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
 using calderex;
 using calderex.Screens;
 using calderex.Utils;
@@ -19,6 +22,37 @@ public class RulesTests
         Assert.True(PhilipsMessage.Validate("0418011D"));
         Assert.False(PhilipsMessage.Validate("0418011c"));
         Assert.False(PhilipsMessage.Validate("0518011c"));
+
+        PhilipsMessage noData = new PhilipsMessage();
+        noData.Id = 0x18;
+        Assert.Equal("03181b", noData.ToString());
+    }
+
+    /// <summary>The reply that getFromSerialPort reads from a line sending these hex pieces.</summary>
+    static string PhilipsReply(params string[] pieces)
+    {
+        string link = Path.Combine(Run.TempFolder(), "philips");
+        Process line = Run.Start("python3", Path.Combine(Run.Root, "tests", "serial_line.py") + " " + link + " " + string.Join(" ", pieces), Run.Bin, new StringWriter());
+        Assert.True(Run.Until(() => File.Exists(link), 10));
+        SerialPort sp = new SerialPort(link);
+        sp.ReadTimeout = 1000;
+        sp.Open();
+        try
+        {
+            return PhilipsMessage.getFromSerialPort(sp).Data;
+        }
+        finally
+        {
+            sp.Close();
+            Run.Stop(line);
+        }
+    }
+
+    [Fact]
+    public void PhilipsRepliesAreReadWholeOrNotAtAll()
+    {
+        Assert.Equal("1902", PhilipsReply("050119", "021f"));
+        Assert.Equal("", PhilipsReply("050119"));
     }
 
     static int Today { get { return Schedule.getDay(); } }
@@ -64,6 +98,12 @@ public class RulesTests
         Schedule likeTomorrow = new Schedule(Week(offToday));
         likeTomorrow.addException(new LikeDayTvException(4, Midnight(0), (Today / 24 + 1) % 7));
         Assert.True(likeTomorrow.getstatus());
+
+        // Yesterday ran like tomorrow, whose last hour carries into the day after it, all on.
+        int carried = (Today + 47) % 168;
+        Schedule dayAfterLikeTomorrow = new Schedule(Week(h => (h - carried + 168) % 168 < 25));
+        dayAfterLikeTomorrow.addException(new LikeDayTvException(5, Midnight(-1), (Today / 24 + 1) % 7));
+        Assert.True(dayAfterLikeTomorrow.getstatus());
     }
 
     [Fact]
@@ -86,6 +126,22 @@ public class RulesTests
         Assert.Null(apps.onAir());
         apps.addAppProgram("now.exe", 10, now - 60);
         Assert.Equal("now.exe", apps.onAir().path);
+
+        string tz = Environment.GetEnvironmentVariable("TZ");
+        try
+        {
+            // A zone in its summer time now: Madrid from March to October, Sydney from October to April.
+            bool madridSummer = TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid").IsDaylightSavingTime(DateTime.UtcNow);
+            Environment.SetEnvironmentVariable("TZ", madridSummer ? "Europe/Madrid" : "Australia/Sydney");
+            TimeZoneInfo.ClearCachedData();
+            Assert.True(TimeZoneInfo.Local.IsDaylightSavingTime(DateTime.Now));
+            Assert.Equal("now.exe", apps.onAir().path);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]

@@ -167,7 +167,12 @@ namespace calderex
 					byte[] buffer = new byte[4096];
 					Stream zipStream = zf.GetInputStream(zipEntry);
 
-					String fullZipToPath = Path.Combine(outFolder, entryFileName);
+					// Entries that would land outside outFolder ("..\" in their names) are skipped.
+					String fullZipToPath = Path.GetFullPath(Path.Combine(outFolder, entryFileName).Replace('\\', '/'));
+					if (!fullZipToPath.StartsWith(Path.GetFullPath(outFolder.Replace('\\', '/'))))
+					{
+						continue;
+					}
 					string directoryName = Path.GetDirectoryName(fullZipToPath);
 					if (directoryName.Length > 0)
 					{
@@ -397,6 +402,7 @@ namespace calderex
 				g.DrawImage(bitmaps[i], 0, imgFileWidth, bitmaps[i].Width, bitmaps[i].Height);
 				imgFileWidth = imgFileWidth + bitmaps[i].Height;
 			}
+			g.Dispose();
 
 			return outputImage;
 		}
@@ -444,6 +450,9 @@ namespace calderex
 					graph.DrawImage(NewBitmap, 0, 0, width, height);
 
 				target.Save(filename, ImageFormat.Jpeg);
+				target.Dispose();
+				NewBitmap.Dispose();
+				foreach (Bitmap captured in CapturedScreen) captured.Dispose();
 			}
 			catch (Exception exc)
 			{
@@ -483,6 +492,9 @@ namespace calderex
 					graph.DrawImage(NewBitmap, 0, 0, width, height);
 
 				target.Save(filename, ImageFormat.Jpeg);
+				target.Dispose();
+				NewBitmap.Dispose();
+				foreach (Bitmap captured in CapturedScreen) captured.Dispose();
 			}
 			catch (Exception exc)
 			{
@@ -508,7 +520,7 @@ namespace calderex
 				foreach (KeyValuePair<string, string> item in datos)
 				{
 					if (index > 0) data.Append("&");
-					data.Append(item.Key + "=" + item.Value);
+					data.Append(WebUtility.UrlEncode(item.Key) + "=" + WebUtility.UrlEncode(item.Value));
 					index++;
 				}
 
@@ -1351,8 +1363,9 @@ namespace calderex
 				{
 					try
 					{
-						files[i] = API._FOLDER + "stats/" + stats[i].Name;
+						// Only a file that was read goes into the list to delete.
 						data[i] = forceJSON(File.ReadAllText(API._FOLDER + "stats/" + stats[i].Name), emptyJSON);
+						files[i] = API._FOLDER + "stats/" + stats[i].Name;
 					}
 					catch (Exception e)
 					{

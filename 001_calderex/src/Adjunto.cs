@@ -17,7 +17,7 @@ namespace calderex
 			this.url = url;
 		}
 
-		public void setID(int id) { this.id_video = id; }
+		public void setID(int id) { this.id_video = id; this.updated = readUpdatedFile(); }
 
 		public override string getURL() { return url; }
 

@@ -64,8 +64,8 @@ namespace calderex
 		public bool onAir()
 		{
 			long now = getTimestamp();
-			// Both ends are exclusive: the exact start and end seconds count as off air.
-			return ( now > tstamp && (tstamp + duration) > now);
+			// From the start second on air up to, not including, the end second.
+			return ( now >= tstamp && (tstamp + duration) > now);
 		}
 
         /// <summary>
@@ -75,9 +75,7 @@ namespace calderex
         private long getTimestamp()
         {
             long actual;
-            // Seconds since 1970 in local time; it differs from UTC-based stamps by the local
-            // offset.
-            actual = (long)(DateTime.Now.ToLocalTime() - new System.DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime()).TotalSeconds;
+            actual = calderex.Utils.GalnonorTime.getTimestamp();
             return actual;
         }
 

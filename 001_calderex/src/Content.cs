@@ -19,9 +19,11 @@ namespace calderex
 		protected long updated;
 
 		public abstract bool testHash();
+		/// <summary>
+		/// updated is read from the id's update file once the id is set (Video._setup, Adjunto.setID).
+		/// </summary>
 		public Content ()
 		{
-			this.updated = readUpdatedFile();
 		}
 
 		int IComparable.CompareTo(object obj) {

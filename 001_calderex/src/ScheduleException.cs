@@ -146,8 +146,10 @@ namespace calderex
 					}
 					break;
 				case 2: //in end
-					// On the following day the day after the model day is copied instead.
+					// On the following day the day after the model day is copied instead, and the
+					// model day's last hour tells whether its run carries into it.
 					someday = (someday + 24) % 168;
+					someyesterday = (someday + 167) % 168;
 					if (tvWeekSch[yesterday])
 					{
 						for (bool ontime = true; ontime && j < 24; ontime = ontime && tvWeekSch[today + j], j++) ;
@@ -156,9 +158,7 @@ namespace calderex
 					if (tvWeekSch[someyesterday])
 					{
 						for (bool ontime = true; ontime && i < 24; ontime = ontime && tvWeekSch[someday + i], i++) ;
-						// Divides by 23 unlike the other scans, so a run of 24 on hours yields 0
-						// here.
-						i = (i - 1) % 23;
+						i = (i - 1) % 24;
 					}
 					for (int x = j; x > i; x--)
 					{

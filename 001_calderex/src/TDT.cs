@@ -98,9 +98,8 @@ namespace calderex
 		public bool onAir()
 		{
 			long now = calderex.Utils.GalnonorTime.getTimestamp();
-			// Start second is excluded, so a programme is on air from tstamp + 1 to tstamp +
-			// duration - 1.
-			return ( now > tstamp && (tstamp + duration) > now);
+			// On air from tstamp to tstamp + duration - 1.
+			return ( now >= tstamp && (tstamp + duration) > now);
 		}
 
         // End of called methods

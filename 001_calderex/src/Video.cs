@@ -8,7 +8,7 @@ namespace calderex
 	public class Video:Content
 	{
 		protected Plantilla template;
-		protected List<Content> adjunto;
+		protected List<Content> adjunto = new List<Content>();
 		protected bool xml;
 		protected bool torr;
 		protected downloadStrategy strategy;
@@ -64,9 +64,9 @@ namespace calderex
 
 			SHA1CryptoServiceProvider md5 = new SHA1CryptoServiceProvider();
 			try {
-				FileStream streamFitxer = GetFileStream(Content._FOLDER+"temp\\"+this.getFilename());
-				myHash=md5.ComputeHash(streamFitxer);
-				streamFitxer.Close();
+				using (FileStream streamFitxer = GetFileStream(Content._FOLDER+"temp\\"+this.getFilename())) {
+					myHash=md5.ComputeHash(streamFitxer);
+				}
 				returnValue = BitConverter.ToString(myHash);
 				returnValue = returnValue.Replace("-", "");               
 				s=returnValue;
@@ -82,11 +82,9 @@ namespace calderex
 		private void _setup(int id_video,string archivo,string hash,bool xml) {
 			this.filename=archivo;
 			this.hash=hash;
-			this.adjunto=null;
 			this.id_video=id_video;
+			this.updated=readUpdatedFile();
 			this.xml=xml;
-			if(xml)
-				this.adjunto=new List<Content>();
 			auto=0;
 			outOfDate=0;
 		}

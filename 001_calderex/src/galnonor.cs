@@ -516,11 +516,11 @@ namespace calderex
                             {
                                 Console.WriteLine(nod.Name + " = " + nod.Value);
                                 Adjunto a = new Adjunto(nod.Attributes["filename"].Value, int.Parse(nod.Attributes["update_interval"].Value), int.Parse(nod.Attributes["type"].Value), nod.Attributes["url"].Value);
+                                a.setID(int.Parse(nod.Attributes["id"].Value));
                                 if (nod.Attributes.GetNamedItem("tstamp") != null)
                                 {
                                     a.setUpdated(Int64.Parse(nod.Attributes["tstamp"].Value));
                                 }
-                                a.setID(int.Parse(nod.Attributes["id"].Value));
                                 vid.addAdjunto(a);
                                 // adjuntos is keyed by attachment id. A repeated id throws, which
                                 // drops the whole video because the video's own Add comes after
@@ -1105,8 +1105,8 @@ namespace calderex
             // The resume point spans both lists: values below adjuntos.Count index attachments,
             // values from there on index videosSorted at downOrder - adjuntos.Count. Example: 3
             // attachments and 5 videos give 8 slots; downOrder 4 means the second video. The reset
-            // fires once downOrder reaches count - 1, so with 3 + 5 it restarts at 7 instead of 8.
-            if (downOrder >= (videosSorted.Values.Count+adjuntos.Count-1)) {
+            // fires once downOrder is past the last slot, so with 3 + 5 it restarts at 8.
+            if (downOrder >= (videosSorted.Values.Count+adjuntos.Count)) {
                 downOrder = 0;
             }
             try

@@ -282,15 +282,15 @@ namespace calderex
 			try {
 				GalnonorLog.write (DateTime.Now.ToString () + " - adjuntos" + adjuntos.Count);
 				for (z=0; z<adjuntos.Count; z++) {
-					if (adjuntos[z].inTime () || !File.Exists(_FOLDER + "videos\\originales\\" + (((Adjunto)adjuntos[z]).getFilename()))) {
-						GalnonorLog.write (DateTime.Now.ToString () + " - Descargando Adjunto: " + ((Adjunto)adjuntos[z]).getFilename ());
-						if (download (adjuntos[z].getFilename (), WProxy, servername)) {
-							File.Copy (_FOLDER + "temp\\" + ((Adjunto)adjuntos[z]).getFilename (), _FOLDER + "videos\\originales\\" + ((Adjunto)adjuntos[z]).getFilename (), true);
-							File.Delete (_FOLDER + "temp\\" + ((Adjunto)adjuntos[z]).getFilename ());
-							((Adjunto)adjuntos[z]).setDescargado (true);
+					if (adjuntos.Values[z].inTime () || !File.Exists(_FOLDER + "videos\\originales\\" + (((Adjunto)adjuntos.Values[z]).getFilename()))) {
+						GalnonorLog.write (DateTime.Now.ToString () + " - Descargando Adjunto: " + ((Adjunto)adjuntos.Values[z]).getFilename ());
+						if (download (adjuntos.Values[z].getFilename (), WProxy, servername)) {
+							File.Copy (_FOLDER + "temp\\" + ((Adjunto)adjuntos.Values[z]).getFilename (), _FOLDER + "videos\\originales\\" + ((Adjunto)adjuntos.Values[z]).getFilename (), true);
+							File.Delete (_FOLDER + "temp\\" + ((Adjunto)adjuntos.Values[z]).getFilename ());
+							((Adjunto)adjuntos.Values[z]).setDescargado (true);
 							ret = true;
-							GalnonorLog.write (DateTime.Now.ToString () + " - Fin de Descarga : " + ((Adjunto)adjuntos[z]).getFilename ());
-							((Adjunto)adjuntos [z]).downloaded ();
+							GalnonorLog.write (DateTime.Now.ToString () + " - Fin de Descarga : " + ((Adjunto)adjuntos.Values[z]).getFilename ());
+							((Adjunto)adjuntos.Values[z]).downloaded ();
 						}
 					}
 				}
@@ -298,11 +298,11 @@ namespace calderex
                     if (!File.Exists(_FOLDER + "videos\\originales\\" + v.getFilename ())) {
 						v.setServer ();
 						v.download (WProxy,servername);
-						ret = true;
+						ret = ret || File.Exists(_FOLDER + "videos\\originales\\" + v.getFilename ());
 					}
-					v.setDescargado (true);
+					v.setDescargado (File.Exists(_FOLDER + "videos\\originales\\" + v.getFilename ()));
 				}
-				return (true);
+				return (ret);
 			} catch (Exception ex) {
 				GalnonorLog.write (DateTime.Now.ToString () + " - Error en Descarga: ");
 				GalnonorLog.write (ex.Message);

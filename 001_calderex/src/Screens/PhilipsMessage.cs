@@ -86,9 +86,8 @@ namespace calderex.Screens
 			{
 				if(data == null)
 				{
-					// With no data the checksum is 0x03 XOR control; the 0x02 written here only
-					// matches that when control is 0x01.
-					return new byte[3] { 0x03, control, 0x02 };
+					// With no data the checksum is 0x03 XOR control.
+					return new byte[3] { 0x03, control, (byte)(0x03 ^ control) };
 				}
 				byte[] Command = new byte[this.msgSize];
 				Command[0] = this.msgSize;
@@ -209,20 +208,25 @@ namespace calderex.Screens
 			try
 			{
 				newMsg.msgSize = (byte)sp.ReadByte();
-				// A size byte below 3 makes this length negative and throws, which the catch below
-				// logs.
+				// A size byte below 3 makes this length negative and throws; the catch below logs it
+				// and an empty message is returned.
 				newMsg.data = new byte[newMsg.msgSize - 3];
 				newMsg.control = (byte)sp.ReadByte();
 				Console.WriteLine("MSg size : {0} Control : {1}", newMsg.msgSize, newMsg.control);
-				// Read may return fewer bytes than asked; any shortfall stays zero in data.
-				sp.Read(newMsg.data, 0, (newMsg.msgSize - 3));
+				// Read may return fewer bytes than asked, so it is called until data is full.
+				for (int read = 0; read < newMsg.data.Length; read += sp.Read(newMsg.data, read, newMsg.data.Length - read)) ;
 				int chsum = (byte)sp.ReadByte();
-				// The received checksum is only printed as a check result; the message is returned
-				// either way.
 				Console.WriteLine("{0} checksum pass : {1} ", newMsg.ToString(), (newMsg.FullCommand[newMsg.msgSize - 1] == chsum));
+				if (newMsg.FullCommand[newMsg.msgSize - 1] != chsum)
+				{
+					throw new Exception("checksum error");
+				}
 			}catch(Exception e)
 			{
 				GalnonorLog.write("Ex en la lectura : " + e.Message, "rs232");
+				// A timeout, a bad size or a bad checksum gives an empty message, as a failed
+				// exchange does in askPhilips.
+				newMsg = new PhilipsMessage();
 			}
 			return newMsg;
 		}
