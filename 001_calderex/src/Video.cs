@@ -62,10 +62,10 @@ namespace calderex
 			string returnValue="";
 			byte[] myHash;
 
-			SHA1CryptoServiceProvider md5 = new SHA1CryptoServiceProvider();
+			SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
 			try {
 				using (FileStream streamFitxer = GetFileStream(Content._FOLDER+"temp\\"+this.getFilename())) {
-					myHash=md5.ComputeHash(streamFitxer);
+					myHash=sha1.ComputeHash(streamFitxer);
 				}
 				returnValue = BitConverter.ToString(myHash);
 				returnValue = returnValue.Replace("-", "");               

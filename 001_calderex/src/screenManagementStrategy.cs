@@ -11,7 +11,7 @@ namespace calderex
     /// <summary>
     /// Base class that defines the functioning of managed screens
     /// </summary>
-    public abstract class screenManagementStragey{
+    public abstract class screenManagementStrategy{
         public abstract string PON();
         public abstract string POF();
         public abstract string reboot();
@@ -19,9 +19,9 @@ namespace calderex
 
     /// <summary>
     /// Class that defines behavior of Strategy LG to manage screens. 
-    /// Extends screenManagemntStrategy
+    /// Extends screenManagementStrategy
     /// </summary>
-    public class LGManagementStrategy : screenManagementStragey
+    public class LGManagementStrategy : screenManagementStrategy
     {
         public override string PON()
         {
