@@ -1245,7 +1245,7 @@ namespace calderex
 			}
 			catch (Exception exc)
 			{
-				Console.Write(exc.Message.ToString());
+				Console.Write(exc.Message);
 			}
 		}
 

@@ -75,7 +75,7 @@ namespace calderex
 				return(s.Equals(this.hash));
 			}
 			GalnonorLog.write(DateTime.Now.ToString()+" - "+s);
-			return(s.ToLower().Equals(this.hash.ToString().ToLower()));
+			return(s.ToLower().Equals(this.hash.ToLower()));
 		}
 		
 		

@@ -495,7 +495,7 @@ namespace calderex
                         int idvideo = int.Parse(n.Attributes["id"].Value);
                         string filename = n.Attributes["filename"].Value;
                         string hashV = n.Attributes["hash"].Value;
-                        bool attachments = (n.Attributes["attachments"].Value.Equals("1")) ? true : false;
+                        bool attachments = n.Attributes["attachments"].Value.Equals("1");
                         int duration = int.Parse(n.Attributes["duration"].Value);
                         int size=int.Parse(n.Attributes["size"].Value);
                         // maxDuration is static and only grows: it is reset to 30 in the
@@ -937,7 +937,7 @@ namespace calderex
             
             // Total bytes written to local file
 
-            return fileSize + (int)bytesProcessed;
+            return fileSize + bytesProcessed;
         }
 
         public void cancelDowloads() {

@@ -282,15 +282,15 @@ namespace calderex
 			try {
 				GalnonorLog.write (DateTime.Now.ToString () + " - adjuntos" + adjuntos.Count);
 				for (z=0; z<adjuntos.Count; z++) {
-					if (adjuntos.Values[z].inTime () || !File.Exists(_FOLDER + "videos\\originales\\" + (((Adjunto)adjuntos.Values[z]).getFilename()))) {
-						GalnonorLog.write (DateTime.Now.ToString () + " - Descargando Adjunto: " + ((Adjunto)adjuntos.Values[z]).getFilename ());
+					if (adjuntos.Values[z].inTime () || !File.Exists(_FOLDER + "videos\\originales\\" + adjuntos.Values[z].getFilename())) {
+						GalnonorLog.write (DateTime.Now.ToString () + " - Descargando Adjunto: " + adjuntos.Values[z].getFilename ());
 						if (download (adjuntos.Values[z].getFilename (), WProxy, servername)) {
-							File.Copy (_FOLDER + "temp\\" + ((Adjunto)adjuntos.Values[z]).getFilename (), _FOLDER + "videos\\originales\\" + ((Adjunto)adjuntos.Values[z]).getFilename (), true);
-							File.Delete (_FOLDER + "temp\\" + ((Adjunto)adjuntos.Values[z]).getFilename ());
-							((Adjunto)adjuntos.Values[z]).setDescargado (true);
+							File.Copy (_FOLDER + "temp\\" + adjuntos.Values[z].getFilename (), _FOLDER + "videos\\originales\\" + adjuntos.Values[z].getFilename (), true);
+							File.Delete (_FOLDER + "temp\\" + adjuntos.Values[z].getFilename ());
+							adjuntos.Values[z].setDescargado (true);
 							ret = true;
-							GalnonorLog.write (DateTime.Now.ToString () + " - Fin de Descarga : " + ((Adjunto)adjuntos.Values[z]).getFilename ());
-							((Adjunto)adjuntos.Values[z]).downloaded ();
+							GalnonorLog.write (DateTime.Now.ToString () + " - Fin de Descarga : " + adjuntos.Values[z].getFilename ());
+							adjuntos.Values[z].downloaded ();
 						}
 					}
 				}

@@ -86,7 +86,7 @@ namespace calderex
 		
 		public int add(capsula c) {
 			if (busy<this.capsulas.Length) {
-				this.capsulas[busy]=(capsula)c;
+				this.capsulas[busy]=c;
 				this.busy++;
 				return(this.busy);
 			} 

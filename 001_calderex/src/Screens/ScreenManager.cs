@@ -634,7 +634,7 @@ namespace calderex.Screens
                 GalnonorLog.write("sent: " + RLYCommand, "rs232");
                 extra_log("Pantallas.log", DateTime.Now.ToString() + " command=" + RLYCommand);
                 rs232.Write(RLYCommand + "");
-                r = (int)rs232.ReadByte();
+                r = rs232.ReadByte();
                 // Set only once a byte has been read. A timeout skips this line, and tstamp keeps
                 // its previous value.
                 tv.tstamp = GalnonorTime.getTimestamp();
@@ -2892,7 +2892,7 @@ namespace calderex.Screens
                 {
                     case "STATUS":  
                                     cmdArray = new Byte[]{ 0xAE,0x04,0x01,0x0A}; 
-                                    GalnonorLog.write("PCB_IMPACT: Query Sent: "+ querry + " Bytes: " + BitConverter.ToString((byte[])cmdArray), "rs232");
+                                    GalnonorLog.write("PCB_IMPACT: Query Sent: "+ querry + " Bytes: " + BitConverter.ToString(cmdArray), "rs232");
                                     Byte[] buffer = new Byte[4];
                                     extra_log("Pantallas.log", DateTime.Now.ToString() + " command=" + querry + " port: " + tv.port);
                                     rs232.Write(cmdArray, 0, cmdArray.Length);
@@ -2902,8 +2902,8 @@ namespace calderex.Screens
                                     // 0, and the reply then maps to "UNKOWN_RESPONSE".
                                     rs232.Read(buffer, 0, 4);
                                     rs232.Close();
-                                    GalnonorLog.write("PCB_IMPACT: Query Res Bytes: " + BitConverter.ToString((byte[])buffer), "rs232");
-                                    switch (BitConverter.ToString((byte[])buffer))
+                                    GalnonorLog.write("PCB_IMPACT: Query Res Bytes: " + BitConverter.ToString(buffer), "rs232");
+                                    switch (BitConverter.ToString(buffer))
                                     {
                                         case "EF-04-01-01":
                                             r = "STATUS_ON";
@@ -2918,15 +2918,15 @@ namespace calderex.Screens
                                     break;
                     case "SOURCE": 
                                     cmdArray = new Byte[]{ 0xAE,0x04,0x02,0x0A}; 
-                                    GalnonorLog.write("PCB_IMPACT: Query Sent: "+ querry + " Bytes: " + BitConverter.ToString((byte[])cmdArray), "rs232");
+                                    GalnonorLog.write("PCB_IMPACT: Query Sent: "+ querry + " Bytes: " + BitConverter.ToString(cmdArray), "rs232");
                                     Byte[] buffer2 = new Byte[4];
                                     extra_log("Pantallas.log", DateTime.Now.ToString() + " command=" + querry + " port: " + tv.port);
                                     rs232.Write(cmdArray, 0, cmdArray.Length);
                                     System.Threading.Thread.Sleep(500); 
                                     rs232.Read(buffer2, 0, 4);
                                     rs232.Close();
-                                    GalnonorLog.write("PCB_IMPACT: Query Res Bytes: " + BitConverter.ToString((byte[])buffer2), "rs232");
-                                    switch (BitConverter.ToString((byte[])buffer2))
+                                    GalnonorLog.write("PCB_IMPACT: Query Res Bytes: " + BitConverter.ToString(buffer2), "rs232");
+                                    switch (BitConverter.ToString(buffer2))
                                     {
                                         case "EF-04-02-02":
                                             r = "SOURCE_HDMI";
@@ -3008,7 +3008,7 @@ namespace calderex.Screens
 
 
                 GalnonorLog.write("PCB_IMPACT Command Sent : " + msg, "rs232");
-                GalnonorLog.write("PCB_IMPACT: Msg Sent: "+ msg + " Bytes: " + BitConverter.ToString((byte[])cmdArray), "rs232");
+                GalnonorLog.write("PCB_IMPACT: Msg Sent: "+ msg + " Bytes: " + BitConverter.ToString(cmdArray), "rs232");
                 extra_log("Pantallas.log", DateTime.Now.ToString() + " command=" + msg + " port: " + tv.port);
 
                 rs232.Write(cmdArray, 0, cmdArray.Length);
