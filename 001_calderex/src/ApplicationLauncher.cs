@@ -53,8 +53,7 @@ namespace calderex
 
 		public bool prepare()
 		{
-			bool tunale = true;
-			return tunale;
+			return true;
 		}
 
 		/// <summary>
@@ -74,9 +73,7 @@ namespace calderex
         /// <returns></returns>
         private long getTimestamp()
         {
-            long actual;
-            actual = calderex.Utils.GalnonorTime.getTimestamp();
-            return actual;
+            return calderex.Utils.GalnonorTime.getTimestamp();
         }
 
         // End of called methods

@@ -110,8 +110,7 @@ namespace calderex
 
 		public static string hex2binary(string hex1)
 		{
-			char[] hex = new char[42];
-			hex = hex1.ToCharArray();
+			char[] hex = hex1.ToCharArray();
 
 			string bin = "";
 

@@ -87,8 +87,7 @@ namespace calderex
 
 		public bool prepare()
 		{
-			bool tunale = true;
-			return tunale;
+			return true;
 		}
 
 		/// <summary>

@@ -1127,8 +1127,7 @@ namespace calderex
                         // throws or fails its hash is not retried at once; the next call moves on
                         // to the next slot.
                         downOrder = i + 1;
-                        Hashtable videot = download();
-                        return videot;
+                        return download();
                     }else {
                         downOrder = i + 1;
                     }
@@ -1144,8 +1143,7 @@ namespace calderex
                     {
                         downFile = videosSorted.Keys[i];
                         downOrder = downOrder + 1;
-                        Hashtable videot = download();
-                        return videot;
+                        return download();
                     }else{
                         // A video whose file is on disk and not inTime is marked as downloaded
                         // without a transfer, so its state matches the content folder.

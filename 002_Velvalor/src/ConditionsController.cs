@@ -11,8 +11,7 @@ namespace Velvalor
         {
             // Whole seconds since the Unix epoch in UTC, truncated. For example, 1.9 s past the
             // epoch gives 1.
-            Int64 retval = (Int64)((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds);
-            return retval;
+            return (Int64)((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds);
         }
 
         public static void writeConditionValue(string value, int id)

@@ -2580,8 +2580,7 @@ namespace calderex.Screens
                                         tvScr.status = 1;
                                         if (!driven_status)
                                         {
-                                            char cmd = '"';
-                                            sendMitsubishi(cmd + "", tvScr);
+                                            sendMitsubishi("\"", tvScr);
                                         }
                                     }
                                     else
