@@ -75,8 +75,6 @@ namespace calderex
         {
             return calderex.Utils.GalnonorTime.getTimestamp();
         }
-
-        // End of called methods
     }
 
 } //End namespace

@@ -100,8 +100,6 @@ namespace calderex
 			// On air from tstamp to tstamp + duration - 1.
 			return ( now >= tstamp && (tstamp + duration) > now);
 		}
-
-        // End of called methods
     }
 
 } //End namespace
