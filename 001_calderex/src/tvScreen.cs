@@ -1,6 +1,7 @@
 using System;
 
 using System.Security.Cryptography;
+using calderex.Screens;
 
 namespace calderex
 {
@@ -45,35 +46,34 @@ namespace calderex
 		public string getEndCmd() {
 			string cmd="";
 			switch (this.brand) {
-					case 7:
-						cmd=""; //LG
+					case (int)TvBrand.Panasonic:
+						cmd="";
 						break;
-					case 8: //sharp
+					case (int)TvBrand.LG:
 						cmd=Environment.NewLine;
 					break;
-				case 9:
-					//quixant
+				case (int)TvBrand.LG_CR:
 					cmd=char.ConvertFromUtf32(13);
 					break;
-                case 10:
+                case (int)TvBrand.LG_RN:
                     cmd = "\r\n";
                     break;
-				case 26: //Panasonic
+				case (int)TvBrand.Albiral_LG:
 					cmd=char.ConvertFromUtf32(13);
 					break;
-					case 50: //ifctv
+					case (int)TvBrand.Hyundai_232:
 						cmd=".";
 						break;
-					case 51: //ifctv
+					case (int)TvBrand.SHARP_232:
 						cmd=char.ConvertFromUtf32(13);
 						break;
-				case 11:
+				case (int)TvBrand.Albiral:
 						cmd="";
 						break;
-				case 12:
+				case (int)TvBrand.Inves:
 						cmd="";
 					break;
-                    case 13:
+                    case (int)TvBrand.Mitsubishi:
                         cmd = char.ConvertFromUtf32(13);
                     break;
                     case 40:

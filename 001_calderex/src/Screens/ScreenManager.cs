@@ -1571,10 +1571,10 @@ namespace calderex.Screens
                             // does not keep the input from an earlier pass.
                             tvScr.channel = "";
                             GalnonorLog.write("ActualStatus  = " + tvScr.getStatus(), "rs232");
-                            // The brand codes here are plain ints, not TvBrand values.
+                            // brand is a plain int; codes without a TvBrand name are written as numbers.
                             switch (tvScr.brand)
                             {
-                                case 7:
+                                case (int)TvBrand.Panasonic:
 
                                     string tv_id = tvScr.remoteID.ToString("D3");
 
@@ -1704,7 +1704,7 @@ namespace calderex.Screens
                                         }
                                     }
                                     break;
-                                case 27://Philips
+                                case (int)TvBrand.Philips:
                                     {
                                     PhilipsMessage reqq = new PhilipsMessage();
                                     PhilipsMessage resp;
@@ -1745,7 +1745,7 @@ namespace calderex.Screens
                                     }
                                     break;
                                     }
-                                case 54://Philips
+                                case (int)TvBrand.PhilipsQ:
                                     {
                                         extra_log("CH.log", "PHILIPSQ!");
                                         PhilipsMessage reqq = new PhilipsMessage();
@@ -2031,7 +2031,7 @@ namespace calderex.Screens
                                       }
                                   }
                                     break;
-                                case 26://Albiral with LG convertor
+                                case (int)TvBrand.Albiral_LG://Albiral with LG convertor
                                     remoteID_hex = tvScr.remoteID.ToString("X2");
                                     // The id goes out as lowercase hex in the status query but
                                     // uppercase in the input and power commands below.
@@ -2095,7 +2095,7 @@ namespace calderex.Screens
 
                                     }
                                     break;
-                                case 51://Sharp RS232
+                                case (int)TvBrand.SHARP_232:
                                     {
                                         GalnonorLog.write("SendSHarp POWR????<CR>", "rs232");
                                         r = sendSharp232("POWR????", tvScr);
@@ -2159,9 +2159,9 @@ namespace calderex.Screens
                                     }
 
                                 //LG
-                                case 8:
-                                case 9:
-                                case 10:
+                                case (int)TvBrand.LG:
+                                case (int)TvBrand.LG_CR:
+                                case (int)TvBrand.LG_RN:
                                 case 40:
                                     remoteID_hex = tvScr.remoteID.ToString("X2");
                                     GalnonorLog.write("SendLG ka " + remoteID_hex + " ff", "rs232");
@@ -2397,7 +2397,7 @@ namespace calderex.Screens
                                     }
                                     break;
 
-                                case 22:// venco rs232
+                                case (int)TvBrand.VENCO:
                                         {
                                             GalnonorLog.write("Check VENCO Screen", "rs232");
                                             // Reads a single printable char: "1" means on, "0" and
@@ -2474,7 +2474,7 @@ namespace calderex.Screens
                                             }
                                             break;
                                         }
-                                case 11://albiral
+                                case (int)TvBrand.Albiral:
 
                                     GalnonorLog.write("Check albiral Screen", "rs232");
                                     // Three reply bytes decoded as ASCII. Any byte above 0x7F
@@ -2512,7 +2512,7 @@ namespace calderex.Screens
 
 
                                     break;
-                                case 12://inves
+                                case (int)TvBrand.Inves:
 
                                     GalnonorLog.write("Check Inves Screen", "rs232");
                                     // Reads three bytes but compares with a two-char string.
@@ -2530,7 +2530,7 @@ namespace calderex.Screens
                                         tvScr.status = 0;
                                     }
                                     break;
-                                case 21://AMTEK
+                                case (int)TvBrand.AMTEK:
                                     GalnonorLog.write("Check AMTEK Screen command = 737461", "rs232");
                                 r = send_hex("737461", tvScr.port, 9600, 512, tvScr);
                                 GalnonorLog.write("AMTEK Response : " + r, "rs232");
@@ -2570,7 +2570,7 @@ namespace calderex.Screens
                                 }
                                     break;
 
-                                case 13://mitsubishi
+                                case (int)TvBrand.Mitsubishi:
                                     GalnonorLog.write(driven_status.ToString(), "rs232");
                                     GalnonorLog.write("Check Mitsubishi Screen", "rs232");
                                     tvScr.lastCMD = sendMitsubishi("vST", tvScr);
@@ -2593,7 +2593,7 @@ namespace calderex.Screens
                                     }
                                     break;
 
-                                case 15://para el mqio RLY
+                                case (int)TvBrand.RLY8://para el mqio RLY
                                     GalnonorLog.write(driven_status.ToString(), "rs232");
                                     GalnonorLog.write("Check RLY ", "rs232");
                                     // '[' asks for the bitmap of all relays in one byte. This
@@ -2641,7 +2641,7 @@ namespace calderex.Screens
                                         }
                                     }
                                     break;
-                                case 20://mri atencion
+                                case (int)TvBrand.MRI://mri atencion
 
                                     r = sendMRI("status", tvScr);
 
@@ -2664,7 +2664,7 @@ namespace calderex.Screens
                                         }
                                     }
                                     break;
-                                case 30:
+                                case (int)TvBrand.Linsn:
 
                                     r = sendLinsn("status", tvScr);
 
@@ -2685,7 +2685,7 @@ namespace calderex.Screens
                                         }
                                     }
                                     break;
-                                case 50:
+                                case (int)TvBrand.Hyundai_232:
                                 r = sendHyundai("ps", tvScr);
                                 tvScr.lastCMD = r;
 
@@ -2718,7 +2718,7 @@ namespace calderex.Screens
                                     }
                                 }
                                 break;
-                                case 31:
+                                case (int)TvBrand.IMAGO:
 
                                     r = sendImago("status", tvScr);
                                     if (r == "1")
