@@ -414,7 +414,6 @@ namespace calderex
 			Graphics gfxScreenshot;
 			Screen[] AllScreens = Screen.AllScreens;
 			Bitmap[] CapturedScreen = new Bitmap[AllScreens.Length];
-			Point PrimaryScreenLocation = new Point(0, 0);
 			Bitmap NewBitmap;
 			string filename = null;
 
@@ -466,7 +465,6 @@ namespace calderex
 			Graphics gfxScreenshot;
 			Screen[] AllScreens = Screen.AllScreens;
 			Bitmap[] CapturedScreen = new Bitmap[AllScreens.Length];
-			Point PrimaryScreenLocation = new Point(0, 0);
 			Bitmap NewBitmap;
 
 			try

@@ -22,8 +22,6 @@ namespace upd
                 // Creating a folder that already exists is not an error, so a rerun continues past
                 // this step.
                 Directory.CreateDirectory(_FOLDER + "backup_update");
-                DirectoryInfo backup = new DirectoryInfo(_FOLDER);
-                DirectoryInfo files = new DirectoryInfo(_FOLDER + "files");
 
                 Console.WriteLine("s: Killing Transfer and Player ");
                 killManager();

@@ -888,7 +888,6 @@ namespace calderex.Screens
         {
             String r = "";
             System.IO.Ports.SerialPort rs232 = new System.IO.Ports.SerialPort();
-            ArrayList bytes = new ArrayList();
             try
             {
                 rs232.BaudRate = baud_rate;
@@ -1010,7 +1009,6 @@ namespace calderex.Screens
         {
             String r = "";
             SerialPort rs232 = new SerialPort();
-            ArrayList bytes = new ArrayList();
             try
             {
                 //preparar cadena
@@ -1223,7 +1221,6 @@ namespace calderex.Screens
             String NECstring = headerHexa4Bbits + complementHexa + BCCs + endOfTransmission;
 
             SerialPort rs232 = new SerialPort();
-            ArrayList bytes = new ArrayList();
             try
             {
                 extra_log("Pantallas.log", DateTime.Now.ToString() + " NEC232 command=" + NECstring);
@@ -1374,7 +1371,6 @@ namespace calderex.Screens
         {
             String r = "";
             System.IO.Ports.SerialPort rs232 = new System.IO.Ports.SerialPort();
-            ArrayList bytes = new ArrayList();
             try
             {
                 extra_log("Pantallas.log", DateTime.Now.ToString() + " command=" + hexCommand + " "+port_num+" baud:"+baud_rate);
