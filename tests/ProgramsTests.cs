@@ -42,7 +42,7 @@ public class UpdTests
         Process.Start("chmod", "+x " + dir + "/manager.exe " + dir + "/transfer " + dir + "/Galnonor " + dir + "/manager " + dir + "/dwwin").WaitForExit();
         StringWriter output = new StringWriter();
         string script = "./transfer 60 & a=$!; ./Galnonor 60 & b=$!; ./manager 60 & c=$!; ./dwwin 60 & d=$!; sleep 0.5; "
-            + "mono upd.exe; for p in $a $b $c $d; do wait $p; echo exit=$?; done";
+            + "mono upd.exe; sleep 1; for p in $a $b $c $d; do wait $p; echo exit=$?; done";
         Process upd = Run.Start("unshare", "-fp --mount-proc sh -c \"" + script + "\"", dir, output);
         Assert.True(upd.WaitForExit(60000));
         upd.WaitForExit();
